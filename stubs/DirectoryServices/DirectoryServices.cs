@@ -79,8 +79,9 @@ namespace System.DirectoryServices
         public AuthenticationTypes AuthenticationType { get; set; } = AuthenticationTypes.Secure;
 
         // Path: LDAP://host[:port][/DN]
-        internal string Server => Path.Substring("LDAP://".Length).Split('/', 2)[0];
-        internal string DN => Path.Substring("LDAP://".Length).Split('/', 2).Skip(1).FirstOrDefault() ?? "";
+        private string[] Partes => Path.Substring("LDAP://".Length).Split('/', 2);
+        internal string Server => Partes[0];
+        internal string DN => Partes.Length > 1 ? Partes[1] : "";
 
         // Hace el bind y lee el objeto: credenciales rechazadas u objeto inexistente lanzan, como en Windows
         public object NativeObject => Leer();
