@@ -168,7 +168,7 @@ namespace _UtilLDAP
                 {
                     if (aResult == null) continue;
                     cResultItem r = new cResultItem();
-                    DirectoryEntry dev = aResult.GetDirectoryEntry();
+                    using DirectoryEntry dev = aResult.GetDirectoryEntry();
 
 
                     r.id = dev.Properties[samAccountName][0].ToString();
@@ -178,7 +178,7 @@ namespace _UtilLDAP
                     {
                         string property = propertys2Read[i];
                         string Value = string.Empty;
-                        if (dev.Properties.Contains(property)) Value = dev.Properties[property].Value.ToString();
+                        if (dev.Properties.Contains(property)) Value = dev.Properties[property].Value is object[] valores ? string.Join(";", valores) : dev.Properties[property].Value.ToString();
                         if (!r.Propiedades.Contains(property)) r.Propiedades.Add(property, Value);
                     }
                     TodosLosResultados.Add(r.id, r);
@@ -190,6 +190,10 @@ namespace _UtilLDAP
             {
                 Mensaje = e.Message;
                 return null;
+            }
+            finally
+            {
+                if (result != null) result.Dispose();
             }
         }
 
@@ -236,14 +240,14 @@ namespace _UtilLDAP
                 {
                     if (aResult == null) continue;
                     cResultItem r = new cResultItem();
-                    DirectoryEntry dev = aResult.GetDirectoryEntry();
+                    using DirectoryEntry dev = aResult.GetDirectoryEntry();
                     PropertyValueCollection pvc = dev.Properties[publicBinary];
                     byte[] resultado = new byte[0];
                     if (dev.Properties.Contains(publicBinary))
                     {
                         string serializeString = SerializeObject(pvc.Value);
                         System.Text.Encoding enc = System.Text.Encoding.UTF8;
-                        Byte[] MyB = enc.GetBytes(pvc.Value.ToString());
+                        Byte[] MyB = pvc[0] as byte[] ?? enc.GetBytes(pvc[0].ToString());
                         string s = (enc.GetString(MyB, 0, MyB.Length));
 
                         resultado = MyB;
@@ -257,6 +261,10 @@ namespace _UtilLDAP
             {
                 Mensaje = e.Message;
                 return null;
+            }
+            finally
+            {
+                if (result != null) result.Dispose();
             }
         }
 
@@ -406,7 +414,7 @@ namespace _UtilLDAP
 
             if (ADUsersPath == null) ADUsersPath = "";
             if (ADUsersPath.Trim() != "") ADUsersPath = "/" + ADUsersPath;
-            DirectoryEntry oDE = new DirectoryEntry(ADPath + ADUsersPath, ADDomain + "\\" + UserName, Password);
+            using DirectoryEntry oDE = new DirectoryEntry(ADPath + ADUsersPath, ADDomain + "\\" + UserName, Password);
             DirectorySearcher search = new DirectorySearcher(oDE);
             search.Filter = "(&(objectClass=user)(sAMAccountName=" + EscapeFiltro(UserName) + "))";
             SearchResult result = search.FindOne();
@@ -531,6 +539,11 @@ namespace _UtilLDAP
             string trazaaux = "";
             try
             {
+                if (Password == null || Password.Trim() == "")
+                {
+                    Mensaje = "La password es obligatoria";
+                    return eLoginResult.LOGIN_EXCEPTION;
+                }
                 oDE = GetDirectoryEntry1(Domain, ADPath, UserName, Password, ADUsersPath);
                 if (oDE != null)
                 {
@@ -591,6 +604,11 @@ namespace _UtilLDAP
                 if (ADUsersPath == null) ADUsersPath = "";
                 if (ADUsersPath.Trim() != "") ADPath = ADPath + "/" + ADUsersPath.Trim();
                 Traza += " path=" + ADPath;
+                if (Password == null || Password.Trim() == "")
+                {
+                    Mensaje = "La password es obligatoria";
+                    return eLoginResult.LOGIN_EXCEPTION;
+                }
 
                 oDE = new DirectoryEntry(ADPath, username, Password, Authenticationtype(TipoAuth));
                 Object Object = oDE.NativeObject;
@@ -765,6 +783,10 @@ namespace _UtilLDAP
             {
                 Traza += "Mensaje: " + ex.Message;
                 return eLoginResult.LOGIN_EXCEPTION;
+            }
+            finally
+            {
+                if (l != null) l.Dispose();
             }
 
 

@@ -85,6 +85,9 @@ public class UtilLDAPTests
         cLDAPHandler h = Handler();
         Assert.Equal(Encoding.UTF8.GetBytes(ClavePublica),
             h.BuscarClavePublicaEnLDap("(sAMAccountName=" + Usuario + ")", "info", "sAMAccountName", ref Mensaje, ref Traza));
+        // un valor binario da sus bytes tal cual
+        Assert.Equal(h.SearchXLDAPFormat("(sAMAccountName=" + Usuario + ")")[0].GetDirectoryEntry().Properties["objectSid"].Value,
+            h.BuscarClavePublicaEnLDap("(sAMAccountName=" + Usuario + ")", "objectSid", "sAMAccountName", ref Mensaje, ref Traza));
         Assert.Null(h.BuscarClavePublicaEnLDap("(sAMAccountName=" + Inactivo + ")", "info", "sAMAccountName", ref Mensaje, ref Traza));
     }
 
@@ -130,6 +133,8 @@ public class UtilLDAPTests
         Assert.Equal(eLoginResult.LOGIN_EXCEPTION, cUtilLDAP.Login(Dominio, ADPath, Inactivo, ClaveInactivo, ADUsersPath, ref Mensaje));
         Assert.Equal(eLoginResult.LOGIN_EXCEPTION, cUtilLDAP.Login(Dominio, ADPath, Usuario, "mala", ADUsersPath, ref Mensaje));
         Assert.StartsWith("Exception1:", Mensaje);
+        Assert.Equal(eLoginResult.LOGIN_EXCEPTION, cUtilLDAP.Login(Dominio, ADPath, Usuario, "", ADUsersPath, ref Mensaje));
+        Assert.Equal("La password es obligatoria", Mensaje);
     }
 
     [Fact]
@@ -139,6 +144,8 @@ public class UtilLDAPTests
         Assert.EndsWith(" result=OK", Traza);
         Assert.Equal(eLoginResult.LOGIN_USER_DOESNT_EXIST, cUtilLDAP.Login2_(Dominio, ADPath, Usuario, Clave, OtraCarpeta, "none", ref Mensaje, ref Traza));
         Assert.Equal(eLoginResult.LOGIN_EXCEPTION, cUtilLDAP.Login2_(Dominio, ADPath, Inactivo, ClaveInactivo, ADUsersPath, "none", ref Mensaje, ref Traza));
+        Assert.Equal(eLoginResult.LOGIN_EXCEPTION, cUtilLDAP.Login2_(Dominio, ADPath, Usuario, "", ADUsersPath, "none", ref Mensaje, ref Traza));
+        Assert.Equal("La password es obligatoria", Mensaje);
         Assert.Equal(eLoginResult.LOGIN_TIMEOUT, cUtilLDAP.Login2_(Dominio, "LDAP://" + Caido, Usuario, Clave, ADUsersPath, "none", ref Mensaje, ref Traza));
     }
 

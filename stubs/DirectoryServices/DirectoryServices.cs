@@ -56,7 +56,7 @@ namespace System.DirectoryServices
         }
     }
 
-    public class DirectoryEntry
+    public class DirectoryEntry : IDisposable
     {
         private LdapConnection conexion;
         private PropertyCollection propiedades;
@@ -93,6 +93,8 @@ namespace System.DirectoryServices
             conexion?.Dispose();
             conexion = null;
         }
+
+        public void Dispose() => Close();
 
         internal LdapConnection Conexion()
         {
@@ -177,9 +179,12 @@ namespace System.DirectoryServices
         public SearchResult FindOne() => FindAll().FirstOrDefault();
     }
 
-    public class SearchResultCollection : ReadOnlyCollection<SearchResult>
+    public class SearchResultCollection : ReadOnlyCollection<SearchResult>, IDisposable
     {
         internal SearchResultCollection(IList<SearchResult> resultados) : base(resultados) { }
+
+        // los resultados ya estan leidos: no queda nada que liberar
+        public void Dispose() { }
     }
 
     public class SearchResult
