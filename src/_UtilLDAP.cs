@@ -102,8 +102,7 @@ namespace _UtilLDAP
 
             DirectorySearcher search = new DirectorySearcher(MyDirectoryEntry);
             search.Filter = RootFilter.Replace("[*SUSTITUIRXCONDICION*]", Condicion);
-            SearchResultCollection result = search.FindAll();
-            return result;
+            return search.FindAll();
         }
         public string BuildConditions(Hashtable propertys)
         {
@@ -144,7 +143,7 @@ namespace _UtilLDAP
             try
             {
                 Traza += "^Object Obj = this.MyDirectoryEntry.NativeObject;";
-                Object Obj = MyDirectoryEntry.NativeObject;
+                _ = MyDirectoryEntry.NativeObject;
                 Traza += "^search = new DirectorySearcher(this.MyDirectoryEntry);";
                 DirectorySearcher search = new DirectorySearcher(MyDirectoryEntry);
                 Traza += "^search.Filter = " + CadenaDeBusqueda;
@@ -218,7 +217,7 @@ namespace _UtilLDAP
             try
             {
                 Traza += "^Object Obj = this.MyDirectoryEntry.NativeObject;";
-                Object Obj = MyDirectoryEntry.NativeObject;
+                _ = MyDirectoryEntry.NativeObject;
                 Traza += "^search = new DirectorySearcher(this.MyDirectoryEntry);";
                 DirectorySearcher search = new DirectorySearcher(MyDirectoryEntry);
                 Traza += "^search.Filter = " + CadenaDeBusqueda;
@@ -239,21 +238,13 @@ namespace _UtilLDAP
                 foreach (SearchResult aResult in result)
                 {
                     if (aResult == null) continue;
-                    cResultItem r = new cResultItem();
                     using DirectoryEntry dev = aResult.GetDirectoryEntry();
                     PropertyValueCollection pvc = dev.Properties[publicBinary];
-                    byte[] resultado = new byte[0];
                     if (dev.Properties.Contains(publicBinary))
                     {
-                        string serializeString = SerializeObject(pvc.Value);
-                        System.Text.Encoding enc = System.Text.Encoding.UTF8;
-                        Byte[] MyB = pvc[0] as byte[] ?? enc.GetBytes(pvc[0].ToString());
-                        string s = (enc.GetString(MyB, 0, MyB.Length));
-
-                        resultado = MyB;
-                        return resultado;
+                        SerializeObject(pvc.Value);
+                        return pvc[0] as byte[] ?? System.Text.Encoding.UTF8.GetBytes(pvc[0].ToString());
                     }
-                    if (!r.Propiedades.Contains(publicBinary)) r.Propiedades.Add(publicBinary, resultado);
                 }
                 return null;
             }
@@ -420,8 +411,7 @@ namespace _UtilLDAP
             SearchResult result = search.FindOne();
             if (result != null)
             {
-                DirectoryEntry entryRet = result.GetDirectoryEntry();
-                return entryRet;
+                return result.GetDirectoryEntry();
             }
             else return null;
         }
@@ -611,7 +601,7 @@ namespace _UtilLDAP
                 }
 
                 oDE = new DirectoryEntry(ADPath, username, Password, Authenticationtype(TipoAuth));
-                Object Object = oDE.NativeObject;
+                _ = oDE.NativeObject;
                 Traza += " NativeObject=OK";
                 DirectorySearcher search = new DirectorySearcher(oDE);
                 search.Filter = "(SAMAccountName=" + EscapeFiltro(UserName) + ")";
@@ -681,7 +671,7 @@ namespace _UtilLDAP
                 oDE = new DirectoryEntry(ADPath, username, Password, Authenticationtype(TipoAuth));
                 try
                 {
-                    Object Object = oDE.NativeObject;
+                    _ = oDE.NativeObject;
                     Traza += " NativeObject=OK";
                     return eLoginResult.LOGIN_OK;
                 }
@@ -745,11 +735,7 @@ namespace _UtilLDAP
                 }
 
 
-                string url = ADPath;
-
-
-
-                l = new System.DirectoryServices.Protocols.LdapConnection(url);
+                l = new System.DirectoryServices.Protocols.LdapConnection(ADPath);
                 l.SessionOptions.SecureSocketLayer = true;
                 l.SessionOptions.ProtocolVersion = 3;
 
