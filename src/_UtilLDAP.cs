@@ -759,9 +759,9 @@ namespace _UtilLDAP
 
 
             }
-            catch (System.DirectoryServices.Protocols.DirectoryOperationException _ex)
+            catch (System.DirectoryServices.Protocols.DirectoryOperationException ex)
             {
-                Traza += "Usuario incorrecto. Mensaje: " + _ex.Message;
+                Traza += "Usuario incorrecto. Mensaje: " + ex.Message;
                 return eLoginResult.LOGIN_EXCEPTION;
 
             }
