@@ -746,7 +746,6 @@ namespace _UtilLDAP
                 l.AuthType = AuthType(TipoAuth);
                 Traza = "AuthType=" + l.AuthType.ToString();
                 l.Bind();
-                l.Dispose();
                 Traza += " Bind=OK";
                 return eLoginResult.LOGIN_OK;
             }
